@@ -67,7 +67,7 @@ namespace ExtractionConfirm.Patches
             if (!_loggedPerPoint.Contains(__instance))
             {
                 _loggedPerPoint.Add(__instance);
-                Plugin.Log.LogInfo("ExtractionConfirm DIAGNOSTIC per-point: name=" + ((UnityEngine.Object)__instance).name
+                Plugin.Log.LogInfo("ExtractionConfirm DIAGNOSTIC per-point: name=" + __instance.name
                     + " isShop=" + isShop
                     + " currentState=" + currentState);
             }
@@ -149,7 +149,7 @@ namespace ExtractionConfirm.Patches
             if (elapsed < HoldSeconds)
                 return;
 
-            Transform soundOrigin = ((Component)state.GrabObject).transform;
+            Transform soundOrigin = state.GrabObject.transform;
             if (Fields.QuotaReached(point))
             {
                 state.Confirmed = true;
@@ -182,7 +182,7 @@ namespace ExtractionConfirm.Patches
             // Play the game's charge sound once only to get its clip and
             // volume, stop it, and loop the clip on a fresh AudioSource of our
             // own so pitch changes don't touch the game's source.
-            AudioSource played = chargeSound.Play(((Component)state.GrabObject).transform, 1f, 1f, 1f, 1f);
+            AudioSource played = chargeSound.Play(state.GrabObject.transform, 1f, 1f, 1f, 1f);
             if (played == null || played.clip == null)
                 return;
 
@@ -191,7 +191,7 @@ namespace ExtractionConfirm.Patches
             float volume = Mathf.Max(played.volume, 0.7f);
             played.Stop();
 
-            AudioSource direct = ((Component)state.GrabObject).gameObject.AddComponent<AudioSource>();
+            AudioSource direct = state.GrabObject.gameObject.AddComponent<AudioSource>();
             direct.clip = clip;
             direct.loop = true;
             direct.spatialBlend = 1f;
