@@ -54,20 +54,20 @@ namespace ExtractionConfirm.Patches
             }
         }
 
-        private static void RunLogic(ExtractionPoint __instance)
+        private static void RunLogic(ExtractionPoint point)
         {
             // Spawning, hold timing and the confirming StateSet are host-only.
             if (!Plugin.IsHost())
                 return;
 
-            bool isShop = Fields.IsShop(__instance);
-            ExtractionPoint.State currentState = Fields.CurrentState(__instance);
+            bool isShop = Fields.IsShop(point);
+            ExtractionPoint.State currentState = Fields.CurrentState(point);
 
             // Logged once per point.
-            if (!_loggedPerPoint.Contains(__instance))
+            if (!_loggedPerPoint.Contains(point))
             {
-                _loggedPerPoint.Add(__instance);
-                Plugin.Log.LogInfo("ExtractionConfirm DIAGNOSTIC per-point: name=" + __instance.name
+                _loggedPerPoint.Add(point);
+                Plugin.Log.LogInfo("ExtractionConfirm DIAGNOSTIC per-point: name=" + point.name
                     + " isShop=" + isShop
                     + " currentState=" + currentState);
             }
@@ -75,7 +75,7 @@ namespace ExtractionConfirm.Patches
             if (isShop)
                 return;
 
-            HiddenState state = ConfirmTracker.GetOrCreate(__instance);
+            HiddenState state = ConfirmTracker.GetOrCreate(point);
 
             if (currentState == ExtractionPoint.State.Active
                 && state.SpawnedObject == null
@@ -83,12 +83,12 @@ namespace ExtractionConfirm.Patches
                 && Time.time - state.LastSpawnAttempt >= SpawnRetrySeconds)
             {
                 state.LastSpawnAttempt = Time.time;
-                SpawnHidden(__instance, state);
+                SpawnHidden(point, state);
             }
 
             if (state.SpawnedObject != null && !state.Confirmed)
             {
-                UpdateHold(__instance, state);
+                UpdateHold(point, state);
             }
 
             // Once the extraction is complete, the Hidden prop is removed.
